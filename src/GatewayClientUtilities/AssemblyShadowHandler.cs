@@ -90,22 +90,22 @@ namespace GatewayClientUtilities
         {
             ShadowedComponentEntry tmpentry = null;
             prvObjectList.Clear();
-            tmpentry = LoadASAssembly("DALNEZOEventBusFoundation.dll", "GenericEventMessageType.SystemUniqueID", true);
+            tmpentry = LoadASAssembly("WAIASEventBusFoundation.dll", "GenericEventMessageType.SystemUniqueID", true);
             if (tmpentry != null)
             {
                 prvObjectList.Add(tmpentry);
             }
-            tmpentry = LoadASAssembly("DALNEZOEventBusFoundation.dll", "GenericEventMessageType.SystemUniqueID", false);
+            tmpentry = LoadASAssembly("WAIASEventBusFoundation.dll", "GenericEventMessageType.SystemUniqueID", false);
             if (tmpentry != null)
             {
                 prvObjectList.Add(tmpentry);
             }
-            tmpentry = LoadASAssembly("DALNEZOCustomEventFoundation.dll", "ASCustomEventMessageType.CustAssemblyID", true);
+            tmpentry = LoadASAssembly("WAIASCustomEventFoundation.dll", "ASCustomEventMessageType.CustAssemblyID", true);
             if (tmpentry != null)
             {
                 prvObjectList.Add(tmpentry);
             }
-            tmpentry = LoadASAssembly("DALNEZOCustomEventFoundation.dll", "ASCustomEventMessageType.CustAssemblyID", false);
+            tmpentry = LoadASAssembly("WAIASCustomEventFoundation.dll", "ASCustomEventMessageType.CustAssemblyID", false);
             if (tmpentry != null)
             {
                 prvObjectList.Add(tmpentry);
