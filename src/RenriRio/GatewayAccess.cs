@@ -1206,7 +1206,7 @@ namespace RenriRio
 
             try
             {
-                assemresp = this.prvConn.GetFirstBlockOfComponentAssembly(resp.FileList[0].UID);
+                assemresp = this.prvConn.GetFirstBlockOfComponentAssembly(Array.Find(resp.FileList, entry => entry.Name.ToUpper() == GatewayAccess.CUSTOM_MESSAGE_ASSM_NAME_FULL.ToUpper()).UID);
             }
             catch (Exception )
             {
