@@ -26,8 +26,7 @@ namespace GatewayServer
         private TextWriter prvLog;
         private Dictionary<String, int> prvSessions = new Dictionary<String, int>();
         private Dictionary<String, String> prvComponents = new Dictionary<String, String>();
-        private Dictionary<String, byte[]> prvDownloads = new Dictionary<String, byte[]>();
-        private Dictionary<String, int> prvDownloadOffsets = new Dictionary<String, int>();
+        private Dictionary<String, MemoryStream> prvDownloads = new Dictionary<String, MemoryStream>();
         private List<EventBusEvent> prvEvents = new List<EventBusEvent>();
         private int prvMachineState = 0;
 
@@ -153,8 +152,7 @@ namespace GatewayServer
                 return resp;
             }
             resp.SessionID = Guid.NewGuid().ToString("N");
-            prvDownloads[resp.SessionID] = File.ReadAllBytes(prvComponents[uid]);
-            prvDownloadOffsets[resp.SessionID] = 0;
+            prvDownloads[resp.SessionID] = new MemoryStream(File.ReadAllBytes(prvComponents[uid]));
             prvLog.WriteLine("GetFirstBlockOfComponentAssembly " + Path.GetFileName(prvComponents[uid]) + ": download " + resp.SessionID);
             return NextBlock(resp);
         }
@@ -178,28 +176,25 @@ namespace GatewayServer
         /// </summary>
         private ComponentAssemblyResponse NextBlock(ComponentAssemblyResponse resp)
         {
-            byte[] data = prvDownloads[resp.SessionID];
-            int offset = prvDownloadOffsets[resp.SessionID];
-            int length = Math.Min(BLOCK_SIZE, data.Length - offset);
-            byte[] plain = new byte[4 + length];
+            MemoryStream data = prvDownloads[resp.SessionID];
+            int offset = (int)data.Position;
+            byte[] plain = new byte[4 + BLOCK_SIZE];
+            int length = data.Read(plain, 4, BLOCK_SIZE);
             BitConverter.GetBytes(length).CopyTo(plain, 0);
-            Array.Copy(data, offset, plain, 4, length);
             StringBuilder hex = new StringBuilder();
             using (Aes aes = Aes.Create())
             {
-                foreach (byte b in aes.CreateEncryptor(prvEncKey, prvIVdata).TransformFinalBlock(plain, 0, plain.Length))
+                foreach (byte b in aes.CreateEncryptor(prvEncKey, prvIVdata).TransformFinalBlock(plain, 0, 4 + length))
                 {
                     hex.Append(b.ToString("X2"));
                 }
             }
-            prvDownloadOffsets[resp.SessionID] = offset + length;
             resp.BlockSize = BLOCK_SIZE;
             resp.BlockData = hex.ToString();
-            resp.LastBlock = offset + length >= data.Length;
+            resp.LastBlock = data.Position >= data.Length;
             if (resp.LastBlock)
             {
                 prvDownloads.Remove(resp.SessionID);
-                prvDownloadOffsets.Remove(resp.SessionID);
             }
             prvLog.WriteLine("Block of download " + resp.SessionID + ": bytes " + offset + " to " + (offset + length) + (resp.LastBlock ? ", last" : ""));
             return resp;
