@@ -450,6 +450,11 @@ namespace RenriRio
             tcpbinding.Security.Mode = SecurityMode.None;
             tcpbinding.MaxBufferSize = int.MaxValue;
             tcpbinding.MaxReceivedMessageSize = (long)(int.MaxValue);
+            tcpbinding.ReaderQuotas.MaxArrayLength = int.MaxValue;
+            tcpbinding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
+            tcpbinding.ReaderQuotas.MaxDepth = int.MaxValue;
+            tcpbinding.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
+            tcpbinding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
 
             conn = new ChannelFactory<IWAIInLineGateway>(tcpbinding, endpoint);
             try

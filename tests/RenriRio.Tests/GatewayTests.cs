@@ -118,6 +118,10 @@ namespace RenriRio.Tests
             Assert.Equal(ErrorCodeType.NoError, second.Reconnect(address, first.SessionID));
             Assert.Equal(first.SessionID, second.SessionID);
             Assert.True(second.IsConnected);
+            // A reply longer than the binding's default quotas reaches the reconnected client.
+            String longmessage = new String('x', 20000);
+            Assert.Equal(ErrorCodeType.NoError, second.SendEventMessageXML(longmessage, "Press1").Error);
+            Assert.Equal(new String[] { longmessage }, second.GetPendingEventMessagesXML(1).Messages);
             Assert.Equal(ErrorCodeType.GatewayConnectionFailed, NewClient(ShadowTests.NewFolder()).Reconnect(address, "nosuchsession"));
             second.Disconnect();
         }
