@@ -484,7 +484,8 @@ namespace RenriRio
                 return (resp.Error);
             }
 
-            this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+            this.prvKeepaliveFrequency = Math.Max(1, Math.Min(10, resp.Timeout / 3));
+            this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
             this.prvIsRunning = false;
             this.prvCancel = false;
             starter = new ThreadStart(this.WorkerThread);
@@ -499,7 +500,6 @@ namespace RenriRio
                 }
                 Thread.Sleep(1);
             }
-            this.prvKeepaliveFrequency = resp.Timeout;
             this.prvSessionID = resp.SessionID;
             sessionid = this.prvSessionID;
             this.prvIsConnected = true;
@@ -520,7 +520,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -556,7 +556,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
                 try
                 {
                     resp = this.prvConn.GetConnectionData(this.prvSessionID);
@@ -591,7 +591,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -633,7 +633,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -674,7 +674,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -729,7 +729,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
                 try
                 {
                     resp = this.prvConn.SendEventMessage(this.prvSessionID, msg);
@@ -771,7 +771,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
                 try
                 {
                     resp = this.prvConn.SendEventMessageXML(this.prvSessionID, msg.Trim(), destination.Trim());
@@ -799,7 +799,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -835,7 +835,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -871,7 +871,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -906,7 +906,7 @@ namespace RenriRio
 
             lock (this.prvConn)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -949,7 +949,7 @@ namespace RenriRio
                             this.prvIsConnected = false;
                             break;
                         }
-                        this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(10.0);
+                        this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
                     }
                 }
                 Thread.Sleep(100);

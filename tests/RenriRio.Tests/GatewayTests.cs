@@ -132,6 +132,10 @@ namespace RenriRio.Tests
             GatewayAccess client = NewClient(ShadowTests.NewFolder());
             Assert.Equal(ErrorCodeType.NoError, client.ConnectEx("Idle1", address, 3));
             WaitFor(() => log.ToString().Contains("KeepAlive [" + client.SessionID + "]: NoError"));
+            // A 3 s timeout asks for a keepalive about every second, not every 10 s.
+            int keepalives = log.ToString().Split(new String[] { "KeepAlive [" }, StringSplitOptions.None).Length;
+            Thread.Sleep(2500);
+            Assert.True(log.ToString().Split(new String[] { "KeepAlive [" }, StringSplitOptions.None).Length >= keepalives + 2);
             client.Disconnect();
 
             Assert.Equal(ErrorCodeType.NoError, client.ConnectEx("Idle2", address, 3));
