@@ -186,7 +186,15 @@ namespace GatewayClientUtilities
             {
                 if (res[i].GetName().ToString().ToUpper().IndexOf("WAIASSCAINSPECTOR") > -1)
                 {
-                    itype = res[i].GetTypes()[0];
+                    try
+                    {
+                        itype = res[i].GetTypes()[0];
+                    }
+                    catch
+                    {
+                        AppDomain.Unload(sdomain);
+                        return null;
+                    }
                     break;
                 }
             }
