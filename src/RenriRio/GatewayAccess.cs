@@ -1247,6 +1247,8 @@ namespace RenriRio
             mdata = this.DecryptData(assemresp.BlockData);
             if (mdata == null)
             {
+                mfile.Close();
+                mfile.Dispose();
                 return (ErrorCodeType.GatewayEngineCryptoError);
             }
 
@@ -1280,6 +1282,8 @@ namespace RenriRio
                 mdata = this.DecryptData(assemresp.BlockData);
                 if (mdata == null)
                 {
+                    mfile.Close();
+                    mfile.Dispose();
                     return (ErrorCodeType.GatewayEngineCryptoError);
                 }
 
