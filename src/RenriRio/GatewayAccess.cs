@@ -1307,7 +1307,7 @@ namespace RenriRio
             {
                 return (ErrorCodeType.GatewayEngineChecksumError);
             }
-            this.prvLocalPath = Path.Combine(this.prvShadowHandler.ShadowPath, GatewayAccess.CUSTOM_MESSAGE_ASSM_NAME_FULL);
+            this.prvLocalPath = this.prvShadowHandler.ShadowPath;
             this.prvCustMsgPath = Path.Combine(this.prvShadowHandler.ShadowPath, GatewayAccess.CUSTOM_MESSAGE_ASSM_NAME_FULL);
 
 
