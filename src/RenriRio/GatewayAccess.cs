@@ -621,7 +621,6 @@ namespace RenriRio
             if (maxmsgcount < 1)
             {
                 resp.Error = ErrorCodeType.GeneralFailure;
-                this.prvIsConnected = false;
                 return (resp);
             }
 
@@ -662,7 +661,6 @@ namespace RenriRio
             if (maxmsgcount < 1)
             {
                 resp.Error = ErrorCodeType.GeneralFailure;
-                this.prvIsConnected = false;
                 return (resp);
             }
 
