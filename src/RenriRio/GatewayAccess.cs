@@ -17,6 +17,7 @@ namespace RenriRio
 
         private bool prvIsConnected = false;
         private IWAIInLineGateway prvConn = null;
+        private object prvLock = new object();
         private string prvSessionID = "";
         private Thread prvThread = null;
         private bool prvCancel = false;
@@ -518,7 +519,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
@@ -554,7 +555,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
                 try
@@ -589,7 +590,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
@@ -630,7 +631,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
@@ -670,7 +671,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
@@ -725,7 +726,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
                 try
@@ -767,7 +768,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
                 try
@@ -795,7 +796,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
@@ -831,7 +832,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
@@ -867,7 +868,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
@@ -902,7 +903,7 @@ namespace RenriRio
                 return (resp);
             }
 
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
 
@@ -934,7 +935,7 @@ namespace RenriRio
             {
                 if (DateTime.Now >= this.prvKeepaliveTimeout)
                 {
-                    lock (this.prvConn)
+                    lock (this.prvLock)
                     {
                         try
                         {
@@ -952,7 +953,7 @@ namespace RenriRio
                 }
                 Thread.Sleep(100);
             }
-            lock (this.prvConn)
+            lock (this.prvLock)
             {
                 if (kill == false)
                 {
