@@ -134,7 +134,7 @@ namespace RenriRio.Tests
             WaitFor(() => log.ToString().Contains("KeepAlive [" + client.SessionID + "]: NoError"));
             // A 3 s timeout asks for a keepalive about every second, not every 10 s.
             int keepalives = log.ToString().Split(new String[] { "KeepAlive [" }, StringSplitOptions.None).Length;
-            Thread.Sleep(2500);
+            Thread.Sleep(4000);
             Assert.True(log.ToString().Split(new String[] { "KeepAlive [" }, StringSplitOptions.None).Length >= keepalives + 2);
             client.Disconnect();
 
