@@ -11,7 +11,7 @@ namespace GatewayClientUtilities
     public class AssemblyShadowHandler
     {
         private String prvLocalPath = "";
-        private String prvXhadowPath = "";
+        private String prvShadowPath = "";
         private String prvInspectorPath = "";
         private String prvErrorDescription = "";
         private ShadowedComponentCollection prvObjectList = new ShadowedComponentCollection();
@@ -33,12 +33,12 @@ namespace GatewayClientUtilities
             {
                 throw new Exception("Local assembly path is required");
             }
-            prvXhadowPath = shadowpath;
+            prvShadowPath = shadowpath;
             try
             {
                 // Creates the shadow folder when it is absent; an existing folder is left as it
                 // is.
-                Directory.CreateDirectory(prvXhadowPath);
+                Directory.CreateDirectory(prvShadowPath);
             }
             catch
             {
@@ -68,7 +68,7 @@ namespace GatewayClientUtilities
 
         public String ShadowPath
         {
-            get { return prvXhadowPath; }
+            get { return prvShadowPath; }
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace GatewayClientUtilities
             }
             else
             {
-                path = Path.Combine(prvXhadowPath, name.Trim());
+                path = Path.Combine(prvShadowPath, name.Trim());
             }
             try
             {
