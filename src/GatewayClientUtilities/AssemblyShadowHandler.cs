@@ -119,7 +119,7 @@ namespace GatewayClientUtilities
             MethodInfo cinit = null;
             MethodInfo cguid = null;
             bool flg = false;
-            object omodule = false;
+            object omodule = null;
             String path = "";
             Assembly[] res = null;
             int i = 0;
