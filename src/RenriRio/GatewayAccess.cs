@@ -974,7 +974,7 @@ namespace RenriRio
 
         private void KillThread()
         {
-            DateTime xpire = DateTime.Now;
+            DateTime expire = DateTime.Now;
 
             if (this.prvIsRunning == false)
             {
@@ -984,8 +984,8 @@ namespace RenriRio
                 return;
             }
             this.prvCancel = true;
-            xpire = DateTime.Now.AddSeconds(30.0);
-            while (xpire > DateTime.Now)
+            expire = DateTime.Now.AddSeconds(30.0);
+            while (expire > DateTime.Now)
             {
                 if (this.prvIsRunning == false)
                 {
@@ -1480,7 +1480,7 @@ namespace RenriRio
             byte[] fdata = null;
             int ctr = 0;
             int chksum = 0;
-            Crc16 csize = null;
+            Crc16 crc = null;
 
             if (File.Exists(file.Trim()) == false)
             {
@@ -1496,25 +1496,25 @@ namespace RenriRio
                 return (-1);
             }
 
-            csize = new Crc16();
+            crc = new Crc16();
             if (ctr + blocksize < fdata.Length)
             {
-                chksum = csize.ComputeChecksumFirst(fdata, blocksize);
+                chksum = crc.ComputeChecksumFirst(fdata, blocksize);
             }
             else
             {
-                chksum = csize.ComputeChecksumFirst(fdata, fdata.Length);
+                chksum = crc.ComputeChecksumFirst(fdata, fdata.Length);
             }
             ctr += blocksize;
             for (; ctr < fdata.Length; ctr += blocksize)
             {
                 if (ctr + blocksize < fdata.Length)
                 {
-                    chksum = csize.ComputeChecksumNext(chksum, fdata, blocksize);
+                    chksum = crc.ComputeChecksumNext(chksum, fdata, blocksize);
                 }
                 else
                 {
-                    chksum = csize.ComputeChecksumNext(chksum, fdata, (fdata.Length - ctr));
+                    chksum = crc.ComputeChecksumNext(chksum, fdata, (fdata.Length - ctr));
                 }
             }
             return (chksum);
