@@ -163,7 +163,7 @@ namespace RenriRio
             tcpbinding = new NetTcpBinding();
             tcpbinding.Security.Mode = SecurityMode.None;
             tcpbinding.MaxBufferSize = int.MaxValue;
-            tcpbinding.MaxReceivedMessageSize = (long)(int.MaxValue);
+            tcpbinding.MaxReceivedMessageSize = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxDepth = int.MaxValue;
@@ -233,7 +233,7 @@ namespace RenriRio
                 this.prvKeepaliveFrequency = 10;
             }
 
-            this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+            this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
             this.prvIsRunning = false;
             this.prvCancel = false;
             starter = new ThreadStart(WorkerThread);
@@ -325,7 +325,7 @@ namespace RenriRio
             tcpbinding = new NetTcpBinding();
             tcpbinding.Security.Mode = SecurityMode.None;
             tcpbinding.MaxBufferSize = int.MaxValue;
-            tcpbinding.MaxReceivedMessageSize = (long)(int.MaxValue);
+            tcpbinding.MaxReceivedMessageSize = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxDepth = int.MaxValue;
@@ -385,7 +385,7 @@ namespace RenriRio
                 return (resp.Error);
             }
             this.prvKeepaliveFrequency = 10;
-            this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+            this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
             this.prvIsRunning = false;
             this.prvCancel = false;
             starter = new ThreadStart(this.WorkerThread);
@@ -450,7 +450,7 @@ namespace RenriRio
             tcpbinding = new NetTcpBinding();
             tcpbinding.Security.Mode = SecurityMode.None;
             tcpbinding.MaxBufferSize = int.MaxValue;
-            tcpbinding.MaxReceivedMessageSize = (long)(int.MaxValue);
+            tcpbinding.MaxReceivedMessageSize = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
             tcpbinding.ReaderQuotas.MaxDepth = int.MaxValue;
@@ -486,7 +486,7 @@ namespace RenriRio
             }
 
             this.prvKeepaliveFrequency = Math.Max(1, Math.Min(10, resp.Timeout / 3));
-            this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+            this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
             this.prvIsRunning = false;
             this.prvCancel = false;
             starter = new ThreadStart(this.WorkerThread);
@@ -521,7 +521,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -557,7 +557,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
                 try
                 {
                     resp = this.prvConn.GetConnectionData(this.prvSessionID);
@@ -592,7 +592,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -633,7 +633,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -673,7 +673,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -728,7 +728,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
                 try
                 {
                     resp = this.prvConn.SendEventMessage(this.prvSessionID, msg);
@@ -770,7 +770,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
                 try
                 {
                     resp = this.prvConn.SendEventMessageXML(this.prvSessionID, msg.Trim(), destination.Trim());
@@ -798,7 +798,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -834,7 +834,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -870,7 +870,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -905,7 +905,7 @@ namespace RenriRio
 
             lock (this.prvLock)
             {
-                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
 
                 try
                 {
@@ -948,7 +948,7 @@ namespace RenriRio
                             this.prvIsConnected = false;
                             break;
                         }
-                        this.prvKeepaliveTimeout = DateTime.Now.AddSeconds((double)this.prvKeepaliveFrequency);
+                        this.prvKeepaliveTimeout = DateTime.Now.AddSeconds(this.prvKeepaliveFrequency);
                     }
                 }
                 Thread.Sleep(100);
