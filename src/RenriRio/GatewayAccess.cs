@@ -1468,7 +1468,6 @@ namespace RenriRio
             {
                 return (null);
             }
-            octr = 0;
 
             retval = new byte[rlen];
             System.Array.Copy(cdata, 4, retval, 0, rlen);
